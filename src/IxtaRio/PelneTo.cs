@@ -355,10 +355,10 @@ namespace IxtaRio
         internal static string Root { get { return Directory.GetParent(Path.GetDirectoryName(typeof(WindowSupport).Assembly.Location)).FullName; } }
         static string EventName(bool game)
         {
-            // Hashing the upper-cased root together with the user SID keeps events apart per
+            // Hashing the upper-cased root together with the user name keeps events apart per
             // install and per user. The name also stays a fixed-length hex string whatever the
             // path contains.
-            string material = Root.ToUpperInvariant() + "|" + WindowsIdentity.GetCurrent().User.Value;
+            string material = Root.ToUpperInvariant() + "|" + WindowsIdentity.GetCurrent().Name;
             using (SHA256 hash = SHA256.Create())
             {
                 return "Local\\IxtaRio" + (game ? "Game" : "Setup") + BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(material))).Replace("-", "");
