@@ -15,9 +15,17 @@ namespace Tests {
     public sealed class Client : IDisposable {
         public readonly StringWriter Output = new StringWriter();
         public readonly GameHost Host;
+        public readonly string Capture = Path.GetTempFileName(), Playback = Path.GetTempFileName();
 
         public Client() {
             Console.SetOut(TextWriter.Synchronized(Output));
+            // Ten seconds of a 500 Hz tone for the stand-in microphone.
+            byte[] tone = new byte[320000];
+            for (int i = 0; i < tone.Length / 2; i++) BitConverter.GetBytes((short)(8000 * Math.Sin(i * Math.PI / 16))).CopyTo(tone, i * 2);
+            File.WriteAllBytes(Capture, tone);
+            Environment.SetEnvironmentVariable("WINMM_CAPTURE", Capture);
+            Environment.SetEnvironmentVariable("WINMM_PLAYBACK", Playback);
+            VoiceServer.Start();
             Host = new GameHost(typeof(Engine).Assembly.Location);
             Host.OnInitialize();
             Until(() => WindowSupport.GameAvailable());
@@ -33,6 +41,15 @@ namespace Tests {
                 Host.Step();
                 Thread.Sleep(15);
             }
+        }
+
+        /// <summary>
+        /// Connect, and run the client until the link to the voice server is ready.
+        /// </summary>
+        public VoiceLink Session() {
+            Engine.Connect();
+            Until(() => Engine.Link != null && Engine.Link.Ready);
+            return Engine.Link;
         }
 
         public void Steps(int milliseconds) {
@@ -60,6 +77,8 @@ namespace Tests {
         public void Dispose() {
             Host.OnClientClosing();
             Until(() => !WindowSupport.GameAvailable());
+            File.Delete(Capture);
+            File.Delete(Playback);
         }
     }
 

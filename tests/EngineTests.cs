@@ -41,22 +41,17 @@ namespace Tests {
             Assert.Contains("Server: Sprachfreigabe erteilt", output);
         }
 
-        /// <summary>
-        /// Connect, and run the client until the grant is awaited.
-        /// </summary>
-        void Session() {
-            Engine.Connect();
-            client.Until(() => Engine.Busy);
-        }
-
         [Fact]
         public void ConnectAsksTheServerOnlyInTheWorld() {
-            Session();
+            Engine.Connect();
+            client.Until(() => Engine.Busy);
             Assert.Equal("Warte auf ServUO-Freigabe ...", Engine.Message);
-            // The grant is consumed and opens the link.
-            client.Until(() => Engine.Link != null);
+            // The grant is consumed and opens the link: pin, handshake and audio format pass.
+            client.Until(() => Engine.Link != null && Engine.Link.Ready);
+            Assert.Equal("Verbunden - Umgebungssprachchat (18 Felder)", Engine.Link.Status);
             string output = client.Take();
             Assert.Contains("Server: Sprachfreigabe erteilt", output);
+            Assert.Contains("Sprachserver: Sitzung", output);
             Assert.DoesNotContain("Spielnachricht", output);
             Engine.Disconnect();
             client.Host.Type("/logout");
@@ -72,16 +67,18 @@ namespace Tests {
 
         [Fact]
         public void LeavingTheWorldAndDisconnectEndTheSession() {
-            Session();
+            VoiceLink link = client.Session();
             client.Host.Type("/logout");
             client.Steps(250);
             Assert.Equal("Spielfigur abgemeldet. Bitte nach Login neu verbinden.", Engine.Message);
+            Assert.True(link.Closed);
             Assert.False(Engine.Busy);
             client.Host.Type("/login");
             client.Steps(250);
-            Session();
+            link = client.Session();
             client.Host.OnDisconnected();
             Assert.Equal("Spielverbindung getrennt. Nach Login neu verbinden.", Engine.Message);
+            Assert.True(link.Closed);
             Assert.False(Engine.Busy);
         }
 

@@ -15,7 +15,7 @@ namespace IxtaRio {
  // TLS zum eigenen Server. Zertifikatsprüfung: Namensprüfung,
  // Gültigkeitszeitraum und SHA-256-Pin über das gesamte Zertifikat.
  public sealed class VoiceLink {
-  public const string Host="voice.example", Pin="<placeholder-redacted>";
+  public const string Host="voice.example", Pin="b9d48cbd09e80e5e060aa067ce1ca7a68c644c8171df425123c052c58d948b3a";
   public const int Port=2594;
   private sealed class Outgoing { public byte[] Data; public long At; }
   private readonly object gate=new object();

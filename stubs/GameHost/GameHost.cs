@@ -1,7 +1,8 @@
 // Stand-in for the game client that loads the plug-in, and for the game server that answers it.
 // It loads IxtaRio.exe as the client does, hands it a plug-in header, runs its callbacks on the
 // client thread and carries its packets; typed lines on stdin are the player. The game server's
-// part grants [EVoice with a fresh token and ends the session on [EVoice off.
+// part grants [EVoice with a fresh token for the voice server (VoiceServer.cs), started with it,
+// and ends the session on [EVoice off.
 using System;
 using System.Collections.Concurrent;
 using System.Reflection;
@@ -20,8 +21,6 @@ public sealed class GameHost {
     static readonly CUO_API.OnPacketSendRecv send = Send;
     static volatile bool loggedIn = true;
     static readonly ConcurrentQueue<byte[]> toClient = new ConcurrentQueue<byte[]>();
-    static readonly object gate = new object();
-    static string token;
     public readonly CUO_API.OnPacketSendRecv OnRecv, OnSend;
     public readonly CUO_API.OnTick Tick;
     public readonly CUO_API.OnInitialize OnInitialize;
@@ -53,6 +52,7 @@ public sealed class GameHost {
     }
 
     static void Main(string[] args) {
+        VoiceServer.Start();
         GameHost host = new GameHost(args[0]);
         host.OnInitialize();
         ConcurrentQueue<string> typed = new ConcurrentQueue<string>();
@@ -145,12 +145,13 @@ public sealed class GameHost {
         if (text == "[EVoice" && loggedIn) {
             byte[] secret = new byte[32];
             using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(secret);
-            lock (gate) token = BitConverter.ToString(secret).Replace("-", "").ToLowerInvariant();
+            string token = BitConverter.ToString(secret).Replace("-", "").ToLowerInvariant();
+            VoiceServer.Grant(token);
             Console.WriteLine("Server: Sprachfreigabe erteilt, Token " + token);
             toClient.Enqueue(SystemMessage("EVVOICE1:" + token));
         }
         else if (text == "[EVoice off") {
-            lock (gate) token = null;
+            VoiceServer.End();
             Console.WriteLine("Server: Sprachsitzung beendet.");
         }
         else Console.WriteLine("Server hoert: " + text);
