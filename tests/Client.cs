@@ -64,8 +64,11 @@ namespace Tests {
             get { Form form = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null; return form != null && (bool)form.Invoke((Func<bool>)(() => form.Visible)); }
         }
 
-        public void Hide() {
-            if (Application.OpenForms.Count > 0) { Form form = Application.OpenForms[0]; form.Invoke((Action)form.Hide); }
+        /// <summary>
+        /// The window's X, which in the game only hides it.
+        /// </summary>
+        public void CloseWindow() {
+            if (Application.OpenForms.Count > 0) { Form form = Application.OpenForms[0]; form.Invoke((Action)form.Close); }
         }
 
         public string Take() {
@@ -79,6 +82,7 @@ namespace Tests {
             Until(() => !WindowSupport.GameAvailable());
             File.Delete(Capture);
             File.Delete(Playback);
+            File.Delete(Path.Combine(WindowSupport.Root, "voice-preferences.json"));
         }
     }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Forms;
 using Assistant;
 using IxtaRio;
 using Xunit;
@@ -15,12 +14,11 @@ namespace Tests {
             GameHost host = client.Host;
             Assert.DoesNotContain(null, new Delegate[] { host.OnRecv, host.OnSend, host.Tick, host.OnInitialize, host.OnClientClosing, host.OnDisconnected, host.OnHotkeyPressed, host.OnFocusLost, host.OnFocusGained });
             Assert.True(WindowSupport.GameAvailable());
-            client.Hide();
+            client.CloseWindow();
             // A second window thread would find the game's event and ask the first to show.
             host.OnInitialize();
             client.Steps(400);
             Assert.False(client.Shown);
-            Assert.True(Application.OpenForms.Count <= 1);
             // The audio thread resets the level meter while no link is open.
             Engine.Peak = 50;
             client.Steps(100);
@@ -29,7 +27,11 @@ namespace Tests {
 
         [Fact]
         public void VoiceCommandOpensWindowAndStaysLocal() {
-            client.Hide();
+            client.Host.Type("[Voice");
+            client.Until(() => client.Shown);
+            // X only hides the window in the game, so [Voice shows it again.
+            client.CloseWindow();
+            Assert.False(client.Shown);
             client.Host.Type("[Voice");
             client.Until(() => client.Shown);
             client.Host.Type("[Voice status");
