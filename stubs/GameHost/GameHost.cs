@@ -86,7 +86,8 @@ public sealed class GameHost {
     /// Handles one typed line; false means the client is closing.
     /// </summary>
     public bool Type(string line) {
-        string[] words = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        line = line.Trim();
+        string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         string command = words.Length > 0 ? words[0] : "";
         if (command == "/quit") {
             OnClientClosing();
@@ -101,12 +102,11 @@ public sealed class GameHost {
         else if (command == "/focus") OnFocusGained();
         else if (command == "/disconnect") OnDisconnected();
         else if (command == "/key" && words.Length == 3 && Array.IndexOf(keys, words[1]) >= 0 && (words[2] == "down" || words[2] == "up")) OnHotkeyPressed(codes[Array.IndexOf(keys, words[1])], 0, words[2] == "down");
-        else if (command.StartsWith("/")) Console.WriteLine("Befehle: /login, /logout, /key <lctrl|rctrl|f8|f9> <down|up>, /blur, /focus, /disconnect, /quit");
-        else if (line.Trim().Length > 0) {
-            byte[] p = Speech(line.Trim());
+        else if (line.Length > 0) {
+            byte[] p = Speech(line);
             int length = p.Length;
-            if (OnSend(ref p, ref length)) { Console.WriteLine("An den Server: " + line.Trim()); Server(p, length); }
-            else Console.WriteLine("Vom Plug-in zurueckgehalten: " + line.Trim());
+            if (OnSend(ref p, ref length)) { Console.WriteLine("An den Server: " + line); Server(p, length); }
+            else Console.WriteLine("Vom Plug-in zurueckgehalten: " + line);
         }
         return true;
     }
