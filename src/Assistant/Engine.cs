@@ -30,7 +30,7 @@ namespace Assistant {
         /// True while a grant is awaited or an open link exists, so Connect cannot start a second
         /// request.
         /// </summary>
-        public static bool Busy { get { return Interlocked.Read(ref pendingUntil) > 0 || (Link != null && !Link.Closed); } }
+        public static bool Busy { get { VoiceLink link = Link; return Interlocked.Read(ref pendingUntil) > 0 || (link != null && !link.Closed); } }
         static CUO_API.OnGetPlayerPosition position;
         static CUO_API.OnPacketSendRecv send;
         /// <summary>
@@ -110,20 +110,20 @@ namespace Assistant {
         /// Audio already queued is discarded when focus is lost, so push-to-talk cannot keep
         /// sending.
         /// </summary>
-        static void FocusLost() { Focused = false; Ptt = false; if (Link != null) Link.ClearOutgoing(); }
+        static void FocusLost() { Focused = false; Ptt = false; VoiceLink link = Link; if (link != null) link.ClearOutgoing(); }
         static void FocusGained() { Focused = true; Ptt = false; }
         public static void SetMode(bool continuous) {
             Armed = false; Ptt = false; Continuous = continuous;
-            if (Link != null) Link.ClearOutgoing();
+            VoiceLink link = Link; if (link != null) link.ClearOutgoing();
         }
         public static volatile int TalkKey = 0x400000E0;
-        public static void SelectTalkKey(int code) { TalkKey = code; Ptt = false; if (Link != null) Link.ClearOutgoing(); }
+        public static void SelectTalkKey(int code) { TalkKey = code; Ptt = false; VoiceLink link = Link; if (link != null) link.ClearOutgoing(); }
         static bool Key(int code, int mod, bool down) {
             if (code == TalkKey) {
                 bool pressed = down && Focused;
                 Ptt = pressed;
                 // Releasing the key flushes queued outgoing audio at once.
-                if (!Ptt && Link != null) Link.ClearOutgoing();
+                VoiceLink link = Link; if (!Ptt && link != null) link.ClearOutgoing();
             }
             // Always returns true, so the talk key still reaches the client.
             return true;

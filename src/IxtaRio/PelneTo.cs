@@ -247,7 +247,7 @@ namespace IxtaRio
                     // Switching modes always disarms the mic, and the talk key can only be chosen
                     // in push-to-talk mode (index 0).
                     mode.SelectedIndexChanged += delegate { Engine.SetMode(mode.SelectedIndex == 1); arm.Checked = false; talkKey.Enabled = mode.SelectedIndex == 0; };
-                    arm.CheckedChanged += delegate { Engine.Armed = arm.Checked; if (!arm.Checked && Engine.Link != null) { Engine.Link.ClearOutgoing(); } };
+                    arm.CheckedChanged += delegate { Engine.Armed = arm.Checked; VoiceLink link = Engine.Link; if (!arm.Checked && link != null) { link.ClearOutgoing(); } };
                     mute.CheckedChanged += delegate { Engine.Muted = mute.Checked; };
                     form.ResizeEnd += delegate { save(); };
                     form.FormClosing += delegate(object sender, FormClosingEventArgs e)
