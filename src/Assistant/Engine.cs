@@ -193,8 +193,8 @@ namespace Assistant {
                     }
                     SendCommand("[EVoice");
                 }
-                long u = Interlocked.Read(ref pendingUntil);
-                if (u != 0 && Clock.ElapsedMilliseconds > u) Cancel("Keine Voice-Freigabe. Spielmeldungen pruefen; versteckte Teammitglieder zuerst sichtbar machen.");
+                long deadline = Interlocked.Read(ref pendingUntil);
+                if (deadline != 0 && Clock.ElapsedMilliseconds > deadline) Cancel("Keine Voice-Freigabe. Spielmeldungen pruefen; versteckte Teammitglieder zuerst sichtbar machen.");
             }
             catch (Exception ex) { Cancel("Client-Anbindung: " + ex.Message); }
         }
@@ -236,8 +236,8 @@ namespace Assistant {
                 lock (gate) {
                     // The pending deadline is cleared on every token packet, so one grant opens at
                     // most one link, and only before the deadline runs out.
-                    long armed = Interlocked.Exchange(ref pendingUntil, 0);
-                    if (credential != null && armed > Clock.ElapsedMilliseconds && !Closing) (Link = new VoiceLink()).Start(credential);
+                    long deadline = Interlocked.Exchange(ref pendingUntil, 0);
+                    if (credential != null && deadline > Clock.ElapsedMilliseconds && !Closing) (Link = new VoiceLink()).Start(credential);
                 }
                 // Token packets never reach the game client, not even invalid or late ones.
                 return false;

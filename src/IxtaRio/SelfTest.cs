@@ -95,11 +95,11 @@ namespace IxtaRio {
             for (int n = 1; n <= 3; n++) {
                 // The keyword count takes 12 bits and each keyword 12 more, rounded up to bytes.
                 // For n = 1 the text starts at 12 + (24 + 7) / 8 = 15.
-                int base_ = 12 + ((n + 1) * 12 + 7) / 8;
-                byte[] packed = new byte[base_ + 7];
+                int pos = 12 + ((n + 1) * 12 + 7) / 8;
+                byte[] packed = new byte[pos + 7];
                 packed[0] = 0xAD; packed[2] = (byte)packed.Length; packed[3] = 0xC0;
                 packed[12] = (byte)(n >> 4); packed[13] = (byte)((n & 0x0F) << 4);
-                Buffer.BlockCopy(Encoding.UTF8.GetBytes("[Voice\0"), 0, packed, base_, 7);
+                Buffer.BlockCopy(Encoding.UTF8.GetBytes("[Voice\0"), 0, packed, pos, 7);
                 Check(Assistant.Engine.IsVoiceCommand(packed, packed.Length), "Voice command with packed keywords " + n);
             }
             // A count read from 0xFF and the next nibble is above 50, so the packet is rejected.
