@@ -57,8 +57,7 @@ namespace IxtaRio
         }
         static Control SliderRow(string name, TrackBar slider, Label value)
         {
-            TableLayoutPanel row = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, ColumnCount = 3, Margin = Padding.Empty, ColumnStyles = { new ColumnStyle(SizeType.Absolute, 155f), new ColumnStyle(SizeType.Percent, 100f), new ColumnStyle(SizeType.Absolute, 65f) }, Controls = { { TextLabel(name), 0, 0 }, { slider, 1, 0 }, { value, 2, 0 } } };
-            return row;
+            return new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, ColumnCount = 3, Margin = Padding.Empty, ColumnStyles = { new ColumnStyle(SizeType.Absolute, 155f), new ColumnStyle(SizeType.Percent, 100f), new ColumnStyle(SizeType.Absolute, 65f) }, Controls = { { TextLabel(name), 0, 0 }, { slider, 1, 0 }, { value, 2, 0 } } };
         }
         static void SelectDevice(ComboBox combo, string name)
         {
@@ -269,11 +268,10 @@ namespace IxtaRio
                     apply();
                     if (Engine.StandaloneMode)
                     {
-                        bool enabled = false;
                         // In standalone mode only device, level and pin settings can be edited.
                         // Connection, sending and mute controls stay disabled because there is no
                         // game session.
-                        mode.Enabled = connect.Enabled = disconnect.Enabled = arm.Enabled = game.Enabled = mute.Enabled = enabled;
+                        mode.Enabled = connect.Enabled = disconnect.Enabled = arm.Enabled = game.Enabled = mute.Enabled = false;
                         note.Text = "Geraete und Pegel vorbereiten. Fuer Sprachchat das Spiel starten.";
                         form.ShowPanel(pin.Checked);
                     }
