@@ -42,7 +42,7 @@ namespace IxtaRio {
   protected override void OnPaint(PaintEventArgs e) {
    e.Graphics.Clear(Color.FromArgb(38,35,29));
    // Shown in red from 98 onward; the bar width is clamped to 0–100 %.
-   using(Brush b=new SolidBrush(Level>=98?Color.Salmon:Color.FromArgb(212,175,55)))
+   using(Brush b=new SolidBrush(Level>=98?Color.Salmon:VoiceWindow.Gold))
     e.Graphics.FillRectangle(b,0,0,Width*Math.Max(0,Math.Min(100,Level))/100,Height);
   }
  }

@@ -14,7 +14,7 @@ namespace IxtaRio
 {
     internal static class VoiceWindow
     {
-        static readonly Color Gold = Color.FromArgb(212, 175, 55);
+        internal static readonly Color Gold = Color.FromArgb(212, 175, 55);
         static readonly Color Ink = Color.FromArgb(17, 17, 19);
         static readonly Color Panel = Color.FromArgb(29, 28, 28);
         static Label TextLabel(string text)
